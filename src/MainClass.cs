@@ -23,8 +23,9 @@ namespace AudioServ {
 		
 		public static void PollForMessages () {
 			while (true) {
-				// ReadLine returns null when stdin closes.
+				// ReadLine returns null when stdin closes, which ends the program.
 				string message = Console.ReadLine ();
+				if (message == null) return;
 				DispatchMessage (message);
 			}
 		}
