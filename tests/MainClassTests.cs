@@ -56,9 +56,9 @@ namespace AudioServ {
 		[Fact]
 		public void PlayTrackPlaysRewindsAndSwitches () {
 			string first = Track ("first track", 1000);
-			List<JObject> replies = Run (first, first, Track ("second", 2000));
+			List<JObject> replies = Run (first, "300", first, Track ("second", 2000));
 			Reply (replies [0], "TRACKPLAYING", "totaltime", 1000, 1000);
-			Reply (replies [1], "TRACKPOSITION", "position", 0, 999);
+			Reply (replies [1], "TRACKPOSITION", "position", 0, 299);
 			Reply (replies [2], "TRACKPLAYING", "totaltime", 2000, 2000);
 		}
 		
