@@ -31,7 +31,7 @@ namespace AudioServ {
 		}
 		
 		public static void DispatchMessage (string message) {
-			// Only malformed JSON is swallowed. A missing or mistyped field raises a different
+			// Malformed JSON and missing fields are swallowed. A mistyped field raises a different
 			// exception, which is not caught here.
 			try {
 				JObject m = JObject.Parse (message);
@@ -73,7 +73,7 @@ namespace AudioServ {
 						SeekPosition (position);
 					} break;
 				}
-			} catch (JsonException e) {}
+			} catch (JsonException e) {} catch (ArgumentException) {}
 		}
 		
 		public static void PlayTrack (string path) {
@@ -93,6 +93,8 @@ namespace AudioServ {
 				current_song_path = path;
 				
 				current_song_source = engine.AddSoundSourceFromFile (path);
+				// A file that cannot be loaded plays nothing.
+				if (current_song_source == null) { current_song = null; current_song_path = null; return; }
 				current_song = engine.Play2D (current_song_source, false, false, false);
 				
 				Console.WriteLine ("{ \"type\":\"TRACKPLAYING\", \"totaltime\":" + current_song.PlayLength + "}");

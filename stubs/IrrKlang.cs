@@ -14,9 +14,11 @@ namespace IrrKlang {
 		public float SoundVolume { get; set; } = 1;
 		
 		public ISoundSource AddSoundSourceFromFile (string path) {
-			using (WaveFileReader reader = new WaveFileReader (path)) {
-				return sources [path] = new ISoundSource ((uint)reader.TotalTime.TotalMilliseconds);
-			}
+			try {
+				using (WaveFileReader reader = new WaveFileReader (path)) {
+					return sources [path] = new ISoundSource ((uint)reader.TotalTime.TotalMilliseconds);
+				}
+			} catch (Exception) { return null; }
 		}
 		
 		public void RemoveSoundSource (string path) {

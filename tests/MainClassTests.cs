@@ -56,7 +56,7 @@ namespace AudioServ {
 		[Fact]
 		public void PlayTrackPlaysRewindsAndSwitches () {
 			string first = Track ("first track", 1000);
-			List<JObject> replies = Run (first, "300", first, Track ("second", 2000));
+			List<JObject> replies = Run (first, "300", first, "{'type':'PLAYTRACK','path':'none'}", "{'type':'GETPOSITION'}", Track ("second", 2000));
 			Reply (replies [0], "TRACKPLAYING", "totaltime", 1000, 1000);
 			Reply (replies [1], "TRACKPOSITION", "position", 0, 299);
 			Reply (replies [2], "TRACKPLAYING", "totaltime", 2000, 2000);
