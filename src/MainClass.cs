@@ -73,7 +73,7 @@ namespace AudioServ {
 						SeekPosition (position);
 					} break;
 				}
-			} catch (JsonException e) {} catch (ArgumentException) {}
+			} catch (JsonException) {} catch (ArgumentException) {}
 		}
 		
 		public static void PlayTrack (string path) {
